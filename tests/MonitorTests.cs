@@ -68,6 +68,8 @@ namespace Garvevex.Tests
 			string file = Path.GetTempFileName();
 			File.WriteAllText(file, "Name = Garvevex\r\nInterval = 15\r\nRecording = On\r\n");
 			Assert.True(new SetupSend(cl) { LocalFile = file }.Run());
+			// SetupSend reads no reply to its last line: let it come before the next command
+			Thread.Sleep(100);
 			Assert.Equal("Name = Garvevex\r\nInterval = 15\r\nRecording = On", Query(cl, "!setup"));
 		}
 

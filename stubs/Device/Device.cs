@@ -101,7 +101,7 @@ namespace Garvevex.Stubs
 								Send(stream, cmd.StartsWith("ATD") ? "CONNECT\r\n" : "OK\r\n");
 							else if (cmd.ToUpperInvariant().StartsWith("LOGIN"))
 							{
-								fLoggedIn = cmd.Substring(cmd.IndexOf('=') + 1).Trim() == password;
+								fLoggedIn = password.Length == 0 || cmd.Substring(cmd.IndexOf('=') + 1).Trim() == password;
 								Send(stream, fLoggedIn ? "Logged In\r\n>" : "Failed to Log In\r\n>");
 							}
 							else if (fLoggedIn)
