@@ -107,6 +107,10 @@ namespace Garvevex.Tests
 				Download(create(), true, EDownloadContents.Both, true, 18, 19));
 			Assert.Equal("2026/01/15 22:00:00,42\r\n2026/01/15 23:00:00,43\r\n",
 				Download(create(), false, EDownloadContents.M2, false, 22, 23));
+			string log = Path.GetTempFileName();
+			File.WriteAllLines(log, new[] { "Date,Time", "2026/01/15,06:00:00," + string.Join(",", Enumerable.Range(1, 17)) });
+			cl = Connect("", "", log);
+			Assert.Equal("2026/01/15 06:00:00,17\r\n", Download(create(), false, EDownloadContents.M17, false, 6, 6));
 		}
 
 		[Fact]

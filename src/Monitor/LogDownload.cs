@@ -122,6 +122,8 @@ namespace Garvevex.Monitor
                 strCmd.Append(" M15");
             else if (Content == EDownloadContents.M16)
                 strCmd.Append(" M16");
+            else if (Content >= EDownloadContents.M17)
+                strCmd.Append(" " + Content);
             CultureInfo ci = new CultureInfo("en-US", false);
             DateTimeFormatInfo dtf = ci.DateTimeFormat;
             strCmd.Append(StartTime.ToString(" yyyy/MM/dd HH:mm:ss", dtf));
@@ -184,17 +186,17 @@ namespace Garvevex.Monitor
                             if (!SeparateDateTime)
                             {
                                 bool fComma = true;
-                                for (i = 1; i < buf.Length; i++)
+                                for (int j = 1; j < buf.Length; j++)
                                 {
                                     if (fComma)
                                     {
-                                        if (buf[i] == ',')
+                                        if (buf[j] == ',')
                                         {
-                                            buf[i] = (byte)' ';
+                                            buf[j] = (byte)' ';
                                             fComma = false;
                                         }
                                     }
-                                    else if (buf[i - 1] == '\r' && buf[i] == '\n')
+                                    else if (buf[j - 1] == '\r' && buf[j] == '\n')
                                     {
                                         fComma = true;
                                     }

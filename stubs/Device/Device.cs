@@ -180,12 +180,13 @@ namespace Garvevex.Stubs
 			return log.ToString();
 		}
 
-		// sends the log as one file by YModem: sb's stdin and stdout are joined to the connection until it exits
+		// sends the log as one file by YModem: sb's stdin and stdout are joined to the connection until it exits;
+		// as the device overestimates the file's size, nulls follow the log
 		protected void SendYModem(NetworkStream stream, string log)
 		{
 			Send(stream, "Downloading (file size is overestimated)\r\n");
 			string file = Path.Combine(Path.GetTempPath(), "log-" + Guid.NewGuid().ToString("N") + ".csv");
-			File.WriteAllText(file, log);
+			File.WriteAllText(file, log + new string('\0', 100));
 			ProcessStartInfo psi = new ProcessStartInfo("sb", "-q " + file);
 			psi.RedirectStandardInput = true;
 			psi.RedirectStandardOutput = true;
