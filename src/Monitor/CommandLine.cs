@@ -65,12 +65,12 @@ namespace Garvevex.Monitor
 		public void Output(string str)
 		{
 			Trace.WriteLine("Output: " + str.TrimEnd());
-			port.Write(enc.GetBytes(str.ToString()));
+			port.Write(enc.GetBytes(str));
 		}
 		public void OutputNoTrace(string str)
 		{
 			Trace.WriteLine("OutputNoTrace");
-			port.Write(enc.GetBytes(str.ToString()));
+			port.Write(enc.GetBytes(str));
 		}
 		public bool CommandNoResponse(string strCmd)
 		{
@@ -303,7 +303,7 @@ namespace Garvevex.Monitor
 		{
 			bool bStop = StopRecording();
 			bool bStart = StartRecording();
-			return bStop ? bStart : false;
+			return bStop && bStart;
 		}
 	}
 }
