@@ -51,7 +51,7 @@ namespace Garvevex.Monitor
 				{
 					fCmdOk = false;
 				}
-				if (fLoginOk && fCmdOk != false)
+				if (fLoginOk && fCmdOk)
 				{
 					status = "Saving " + strResp.Length + " bytes";
 					if (cancel)

@@ -54,7 +54,7 @@ namespace Garvevex.Monitor
 						{
 							fCmdOk = false;
 						}
-						if (fLoginOk && fCmdOk != false)
+						if (fLoginOk && fCmdOk)
 						{
 							strCmd = sr.ReadLine();
 							while (strCmd != null && strCmd.Length > 0 && !cancel)
