@@ -33,7 +33,7 @@ namespace Garvevex.Monitor
 						strCmd = sr.ReadLine();
 						if (cl.Command(strCmd, ref strResp))
 						{
-							if (strResp.Contains("Enter Password"))
+							if (strResp.Contains(cl.LoginPrompt))
 							{
 								if (!cl.Login())
 									fLoginOk = false;

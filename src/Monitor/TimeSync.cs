@@ -38,7 +38,7 @@ namespace Garvevex.Monitor
 						byte[] buf = new byte[1024];
 						int cnt = cl.Port.Read(buf);
 						string strResp = Encoding.ASCII.GetString(buf, 0, cnt);
-						if (strResp.Contains("Enter Password"))
+						if (strResp.Contains(cl.LoginPrompt))
 						{
 							error = true;
 							status = "Password required";
